@@ -15,6 +15,8 @@ public class Program
     /// </summary>
     private static async Task Main(string[] args)
     {
+        // The card methods encode their buffers as gb2312, which .NET serves through this provider.
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         // Start the RPC server to handle requests
         await CsharpRpcServer.StartAsync(new EvsaRel());
     }
