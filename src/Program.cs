@@ -96,7 +96,8 @@ public class Program
         }
         /// <summary>
         /// Builds the same card and room buffers as WriteToCard but returns the card number as a
-        /// bare string, or "failed" on any nonzero device code.
+        /// bare string, or "failed" on a room list that WriteToCard refuses or on any nonzero
+        /// device code.
         /// </summary>
         public static string IsulatSaCard(List<string> RoomCodes, int cardType, String CheckOut, int sec = 15)
         {
@@ -116,14 +117,14 @@ public class Program
                 RoomNoInfo += RightStr("000000" + RoomCode, 6);
             }
 
-            // An empty list is only logged here; the write still goes ahead with a room block that
-            // starts with "0".
-            if (roomCount < 1)
+            // The card keeps the room count in its first character, so one to nine rooms are taken.
+            if (roomCount < 1 || roomCount > 9)
             {
                 Console.Error.WriteLine("Room input error");
+                return "failed";
             }
             // The count goes in front of the room codes. Two rooms "101" and "2305" give
-            // "2000101002305". With ten or more rooms the count takes more than one character.
+            // "2000101002305".
             RoomNoInfo = roomCount.ToString() + RoomNoInfo;
 
             Console.Error.WriteLine("RoomCodes: " + RoomNoInfo.ToString());
@@ -162,7 +163,8 @@ public class Program
         }
         /// <summary>
         /// Each room code is cut or left-padded to six characters. An empty list returns an error
-        /// result before the device is touched.
+        /// result before the device is touched, and so does a list of more than nine rooms, whose
+        /// count would not fit the one character that ReadFromCard reads it from.
         /// </summary>
         public static Result WriteToCard(List<string> RoomCodes, int cardType, String CheckOut, int sec = 15)
         {
@@ -184,7 +186,7 @@ public class Program
                 RoomNoInfo += RightStr("000000" + RoomCode, 6);
             }
 
-            if (roomCount < 1)
+            if (roomCount < 1 || roomCount > 9)
             {
                 return new Result
                 {

@@ -44,12 +44,14 @@ public class CardTests
     }
 
     [Fact]
-    public async Task WriteToCardRefusesAnEmptyRoomListBeforeTheDevice()
+    public async Task WriteToCardRefusesAnEmptyRoomListOrMoreThanNineRoomsBeforeTheDevice()
     {
         using var program = new RunningProgram();
         Result written = await WriteToCard(program);
         Assert.False(written.success);
         Assert.Equal("Room input error!", written.message);
+        Result tenRooms = await WriteToCard(program, "1", "2", "3", "4", "5", "6", "7", "8", "9", "10");
+        Assert.Equal("Room input error!", tenRooms.message);
         Assert.EndsWith("Blank Card.Error Code: 52", (await ReadFromCard(program)).message);
     }
 
@@ -57,6 +59,7 @@ public class CardTests
     public async Task IsulatSaCardReturnsTheBareCardNumber()
     {
         using var program = new RunningProgram();
+        Assert.Equal("failed", await program.Rpc.InvokeAsync<string>("IsulatSaCard", new string[0], 1, "2612151200"));
         string[] rooms = { "101" };
         Assert.Equal("00000001", await program.Rpc.InvokeAsync<string>("IsulatSaCard", rooms, 1, "2612151200"));
         Result read = await ReadFromCard(program);
