@@ -127,7 +127,7 @@ public class Program
             // "2000101002305".
             RoomNoInfo = roomCount.ToString() + RoomNoInfo;
 
-            Console.Error.WriteLine("RoomCodes: " + RoomNoInfo.ToString());
+            Console.Error.WriteLine("RoomCodes: " + RoomNoInfo);
             string PreCardNo = "0000";
             string ContiCardNo = DateTime.Now.ToString("HHmm");
 
@@ -155,7 +155,7 @@ public class Program
                 string crd8 = "";
                 for (int i = 0; i < 8; i++)
                 {
-                    crd8 += Convert.ToChar(crd[i]).ToString();
+                    crd8 += Convert.ToChar(crd[i]);
                 }
                 return crd8;
             }
@@ -220,7 +220,7 @@ public class Program
                 string crd8 = "";
                 for (int i = 0; i < 8; i++)
                 {
-                    crd8 += Convert.ToChar(crd[i]).ToString();
+                    crd8 += Convert.ToChar(crd[i]);
                 }
                 return new Result
                 {
@@ -257,8 +257,7 @@ public class Program
             System.Text.Encoding encoding = System.Text.Encoding.GetEncoding("gb2312");
             byte[] crd = encoding.GetBytes(cardinfo);
             byte[] rms = encoding.GetBytes(rooms);
-            int val = -1;
-            val = bw893_rdkey(sec, crd, rms);
+            int val = bw893_rdkey(sec, crd, rms);
             // 如果返回值为0表示读卡成功，此时，*cardinfo中存放的就是卡中的数据和卡号。
             if (val == 0)
             {
@@ -319,8 +318,7 @@ public class Program
             byte[] crd = encoding.GetBytes(cardinfo);
             byte[] rms = encoding.GetBytes(blank);
 
-            int val = -1;
-            val = bw893_wrkey(sec, crd, rms);
+            int val = bw893_wrkey(sec, crd, rms);
 
             if (val == 0)
             {
@@ -358,8 +356,7 @@ public class Program
             }
             else
             {
-                string RetStr = InStr.Substring(strLen - n, n);
-                return RetStr;
+                return InStr.Substring(strLen - n, n);
             }
         }
 
