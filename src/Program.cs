@@ -142,7 +142,7 @@ public class Program
             for (int i = RoomNoInfo.Length; i < 100; i++)
                 RoomNoInfo += "0";
 
-            System.Text.Encoding encoding = System.Text.Encoding.GetEncoding("gb2312");
+            Encoding encoding = Encoding.GetEncoding("gb2312");
 
             byte[] crd = encoding.GetBytes(cardinfo);
             byte[] rooms = encoding.GetBytes(RoomNoInfo);
@@ -210,7 +210,7 @@ public class Program
             for (int i = RoomNoInfo.Length; i < 100; i++)
                 RoomNoInfo += "0";
 
-            System.Text.Encoding encoding = System.Text.Encoding.GetEncoding("gb2312");
+            Encoding encoding = Encoding.GetEncoding("gb2312");
             byte[] crd = encoding.GetBytes(cardinfo);
             byte[] rooms = encoding.GetBytes(RoomNoInfo);
             int val = bw893_wrkey(sec, crd, rooms);
@@ -254,7 +254,7 @@ public class Program
                 cardinfo += "0";
             for (int i = rooms.Length; i < 100; i++)
                 rooms += "0";
-            System.Text.Encoding encoding = System.Text.Encoding.GetEncoding("gb2312");
+            Encoding encoding = Encoding.GetEncoding("gb2312");
             byte[] crd = encoding.GetBytes(cardinfo);
             byte[] rms = encoding.GetBytes(rooms);
             int val = bw893_rdkey(sec, crd, rms);
@@ -314,7 +314,7 @@ public class Program
                 cardinfo += "0";
             for (int i = blank.Length; i < 100; i++)
                 blank += "0";
-            System.Text.Encoding encoding = System.Text.Encoding.GetEncoding("gb2312");
+            Encoding encoding = Encoding.GetEncoding("gb2312");
             byte[] crd = encoding.GetBytes(cardinfo);
             byte[] rms = encoding.GetBytes(blank);
 
