@@ -262,27 +262,27 @@ public class Program
             if (val == 0)
             {
                 string crdinfo = "";
-                int cstr;
-                for (cstr = 0; cstr < 38; cstr++)
+                int i;
+                for (i = 0; i < 38; i++)
                 {
-                    crdinfo += Convert.ToChar(crd[cstr]);
+                    crdinfo += Convert.ToChar(crd[i]);
                 }
                 // byte检出数量存储在rms[0]
-                int indcount = 0;
+                int roomCount = 0;
                 // Only rms[0] is read as the room count, so the count is a single digit from 0 to
                 // 9. A non-digit leaves the count at 0, and then only that first character is
                 // returned.
                 try
                 {
-                    indcount = int.Parse(Convert.ToChar(rms[0]).ToString());
+                    roomCount = int.Parse(Convert.ToChar(rms[0]).ToString());
                 }
                 catch { }
                 rooms = "";
                 // Takes the count character plus six characters per room. Three rooms read 3 * 6 +
                 // 1 = 19 bytes, which stays within the 100-byte buffer.
-                for (cstr = 0; cstr < indcount * 6 + 1; cstr++)
+                for (i = 0; i < roomCount * 6 + 1; i++)
                 {
-                    rooms += Convert.ToChar(rms[cstr]);
+                    rooms += Convert.ToChar(rms[i]);
                 }
 
                 return new Result
@@ -323,9 +323,9 @@ public class Program
             if (val == 0)
             {
                 string crdinfo = "";
-                for (int cstr = 0; cstr < 8; cstr++)
+                for (int i = 0; i < 8; i++)
                 {
-                    crdinfo += Convert.ToChar(crd[cstr]);
+                    crdinfo += Convert.ToChar(crd[i]);
                 }
 
                 return new Result
