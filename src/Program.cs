@@ -57,7 +57,7 @@ public class Program
         public string GetMacAddress()
         {
             // Set default return value to empty string
-            string macAddresses = string.Empty;
+            string macAddress = string.Empty;
 
             // Pick the MAC address of the fastest NIC that has a valid physical address.
             long maxSpeed = -1;
@@ -81,10 +81,10 @@ public class Program
                 {
                     Console.Error.WriteLine("New Max Speed = " + nic.Speed + ", MAC: " + tempMac);
                     maxSpeed = nic.Speed;
-                    macAddresses = tempMac;
+                    macAddress = tempMac;
                 }
             }
-            return macAddresses;
+            return macAddress;
         }
 
         /// <summary>
